@@ -1,0 +1,8 @@
+using System;
+
+namespace DataExchange.Root
+{
+	public class RemotingObject : MarshalByRefObject
+	{
+	}
+}
