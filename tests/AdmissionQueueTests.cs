@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Xunit;
 
 namespace DataExchange.Admissions.Tests
@@ -37,6 +39,44 @@ namespace DataExchange.Admissions.Tests
 			Assert.Same(admissions[0], queue.DequeueFirst());
 			Assert.Null(queue.DequeueFirst());
 			Assert.Equal(0, queue.Count);
+		}
+
+		[Fact]
+		public void StaysOrderedAndValidWhenAdmissionsLeaveFromAnyPlace()
+		{
+			AdmissionQueue queue = new AdmissionQueue("q", false, false);
+			List<AdmissionObject> expected = new List<AdmissionObject>();
+			Random random = new Random(7);
+			for (int step = 0; step < 3000; step++)
+			{
+				int operation = random.Next(10);
+				if (operation < 6 || expected.Count == 0)
+				{
+					AdmissionObject admission = Admission(random.Next(100000));
+					queue.Enqueue(admission);
+					expected.Add(admission);
+				}
+				else if (operation == 6)
+				{
+					AdmissionObject admission = queue.DequeueFirst();
+					Assert.Equal(expected.Min(a => a.LastUseTime), admission.LastUseTime);
+					expected.Remove(admission);
+				}
+				else if (operation == 7)
+				{
+					AdmissionObject admission = queue.DequeueLast();
+					Assert.Equal(expected.Max(a => a.LastUseTime), admission.LastUseTime);
+					expected.Remove(admission);
+				}
+				else
+				{
+					AdmissionObject admission = expected[random.Next(expected.Count)];
+					admission.Dispose();
+					expected.Remove(admission);
+				}
+				Assert.True(queue.ValidateQueue(), "step " + step);
+				Assert.Equal(expected.Count, queue.Count);
+			}
 		}
 	}
 }

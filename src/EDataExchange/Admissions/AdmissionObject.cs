@@ -141,17 +141,8 @@ namespace DataExchange.Admissions
 						if (left != null
 							&& right != null)
 						{
-							if (next == right)
-							{
-								childNode = right;
-								right.left = left;
-								left.parent = right;
-							}
-							else
-							{
-								removedNode = next;
-								childNode = next.right;
-							}
+							removedNode = next;
+							childNode = next.right;
 						}
 						else if (left != null)
 						{
@@ -163,7 +154,7 @@ namespace DataExchange.Admissions
 						}
 						if (!removedNode.isRedNode)
 						{
-							branchNode = removedNode.parent;
+							branchNode = (removedNode.parent == this ? removedNode : removedNode.parent);
 						}
 
 						removedNode.ReplaceNode(childNode);
@@ -249,7 +240,16 @@ namespace DataExchange.Admissions
 						parent.right = source;
 					}
 				}
+				else
+				{
+					queue.SetRoot(source);
+				}
 
+				left.parent = source;
+				if (right != null)
+				{
+					right.parent = source;
+				}
 				source.left = left;
 				source.right = right;
 				source.parent = parent;
