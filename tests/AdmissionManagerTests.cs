@@ -212,5 +212,29 @@ namespace DataExchange.Admissions.Tests
 			Assert.Equal(TimeSpan.Zero, expiring.Period);
 			waiting.Stop();
 		}
+
+		[Fact]
+		public void TimedOutRequestLeavesTheWaitingQueue()
+		{
+			Caller[] running = new Caller[5];
+			for (int i = 0; i < running.Length; i++)
+			{
+				running[i] = new Caller("ServerTransportingJob", "TaskSessionID=" + i);
+				Assert.True(running[i].Request(30));
+			}
+			Caller timedOut = new Caller("ServerTransportingJob", "TaskSessionID=5");
+			Caller next = new Caller("ServerTransportingJob", "TaskSessionID=6");
+
+			Assert.False(timedOut.Request(1));
+			running[0].Stop();
+			Assert.True(next.Request(5));
+			Assert.True(next.AdmittedAtOnce);
+
+			next.Stop();
+			for (int i = 1; i < running.Length; i++)
+			{
+				running[i].Stop();
+			}
+		}
 	}
 }

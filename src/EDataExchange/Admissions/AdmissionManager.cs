@@ -368,7 +368,7 @@ namespace DataExchange.Admissions
 			lock (syncObj)
 			{
 				Dictionary<string, AdmissionObject> dict = null;
-				if (runningObjects.ContainsKey(admissionType))
+				if (runningObjects.ContainsKey(admissionType) && runningObjects[admissionType].ContainsKey(key))
 				{
 					dict = runningObjects[admissionType];
 				}
