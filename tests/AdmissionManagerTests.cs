@@ -236,5 +236,25 @@ namespace DataExchange.Admissions.Tests
 				running[i].Stop();
 			}
 		}
+
+		[Fact]
+		public void RequestWithoutPeriodDelegateWaitsWithoutLimit()
+		{
+			IAdmissionManager manager = AdmissionManager.Current;
+			DataDescription waiting = new DataDescription();
+			waiting.TaskInfo = "TaskSessionID=1";
+
+			Assert.True(manager.RequestAdmission("ClientTransportingJob", "abc", null));
+			Task<bool> request = Task.Run(delegate
+			{
+				return manager.RequestAdmission("ClientTransportingJob", waiting, null);
+			});
+			Assert.False(request.Wait(TimeSpan.FromSeconds(3)));
+
+			manager.StopAdmission("ClientTransportingJob", "abc");
+			Assert.True(Caller.Admitted(request));
+			Assert.True(manager.GetAdmissionPeriod("ClientTransportingJob", waiting) > TimeSpan.FromDays(1000));
+			manager.StopAdmission("ClientTransportingJob", waiting);
+		}
 	}
 }

@@ -592,6 +592,8 @@ namespace DataExchange.Admissions
 			expirationTime = (admissionPeriod == TimeSpan.MaxValue
 				? DateTime.MaxValue
 				: DateTime.UtcNow + admissionPeriod);
+			if (admissionPeriod.TotalMilliseconds > int.MaxValue)
+				admissionPeriod = TimeSpan.FromMilliseconds(int.MaxValue);
 		}
 
 		protected virtual string GetInternalAdmissionType(string admissionType, object admissionObject)
