@@ -86,7 +86,7 @@ namespace DataExchange.Admissions
 		protected AdmissionManager()
 		{
 			processAdmissionsTimeout = SettingsParser.GetAppSetting<int>("DEProcessAdmissionsTimeout", 30) * 1000;
-			timerProcessAdmissions = new Timer(new TimerCallback(ProcessAdmissions), null, processAdmissionsTimeout, -1);
+			timerProcessAdmissions = new Timer(new TimerCallback(ProcessAdmissions), null, processAdmissionsTimeout, Timeout.Infinite);
 
 
 			maxRunningCount.Add("ClientTransportingJob", SettingsParser.GetAppSetting<int>("DEMaxClientTransportingJobAdmissions", 50));
@@ -398,7 +398,7 @@ namespace DataExchange.Admissions
 		#region protected methods
 		protected virtual void ProcessAdmissions(object state)
 		{
-			timerProcessAdmissions.Change(-1, -1);
+			timerProcessAdmissions.Change(Timeout.Infinite, Timeout.Infinite);
 			try
 			{
 				lock (syncObj)
@@ -412,7 +412,7 @@ namespace DataExchange.Admissions
 			}
 			finally
 			{
-				timerProcessAdmissions.Change(processAdmissionsTimeout, -1);
+				timerProcessAdmissions.Change(processAdmissionsTimeout, Timeout.Infinite);
 			}
 		}
 		protected virtual void ClearAdmissionsCollection(Dictionary<string, Dictionary<string, AdmissionObject>> collection)
