@@ -6,7 +6,7 @@ namespace DataExchange.Admissions
 {
     public class AdmissionQueue : IDisposable
     {
-        private System.Collections.Generic.List<AdmissionObject> internalList = new System.Collections.Generic.List<AdmissionObject>();
+        private List<AdmissionObject> internalList = new List<AdmissionObject>();
         private string name = string.Empty;
         private bool useSimpleMode;
         private bool logInternalState;
