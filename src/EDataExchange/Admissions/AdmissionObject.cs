@@ -36,11 +36,11 @@ namespace DataExchange.Admissions
 			if (dataDescription != null)
 			{
 				// check for target site uniqueness
-				string idel = ".";
+				string delimiter = ".";
 				string s = SettingsParser.GetSetting(dataDescription.TaskInfo, "TargetSiteId");
 				if (s == null)
 					s = String.Empty;
-				result = result + idel + s;
+				result = result + delimiter + s;
 
 				if(!isRepeatable)
 				{
@@ -48,11 +48,11 @@ namespace DataExchange.Admissions
 					s = SettingsParser.GetSetting(dataDescription.TaskInfo, "TaskSessionID");
 					if (s != null)
 					{
-						result = result + idel + s;
+						result = result + delimiter + s;
 					}
 					else
 					{
-						result = result + idel;
+						result = result + delimiter;
 					}
 				}
 
@@ -60,11 +60,11 @@ namespace DataExchange.Admissions
 				s = SettingsParser.GetSetting(dataDescription.TaskInfo, "TaskID");
 				if (s != null)
 				{
-					result = result + idel + s + idel;
+					result = result + delimiter + s + delimiter;
 				}
 				else
 				{
-					result = result + idel + idel + dataDescription.Identifier;
+					result = result + delimiter + delimiter + dataDescription.Identifier;
 				}
 			}
 			return result;
@@ -357,10 +357,10 @@ namespace DataExchange.Admissions
 		public int CompareTo(object obj)
 		{
 			int result = -1;
-			AdmissionObject w = obj as AdmissionObject;
-			if (w != null)
+			AdmissionObject other = obj as AdmissionObject;
+			if (other != null)
 			{
-				result = LastUseTime.CompareTo(w.LastUseTime);
+				result = LastUseTime.CompareTo(other.LastUseTime);
 			}
 			return result;
 		}
